@@ -4,7 +4,6 @@ using PELTELOR.ElreVia.Utilities;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.LanguageModel;
-using PELTELOR.ElreVia.TargetSettings;
 
 namespace PELTELOR.ElreVia.CodeARM64
 {
@@ -311,6 +310,55 @@ namespace PELTELOR.ElreVia.CodeARM64
 			foreach (BranchInstruction branch in this._hsBranches)
 				branch.Code();
 		}
+
+		public IRiscJumpTable CreateJumpTable(TypeClass tc, long lStart, long lEnd)
+		{
+			return new JumpTable(tc, lStart, lEnd);
+		}
+
+		/// <summary>
+		/// Jumps through the jump table: the entry for regSelector - Start, added to the table's
+		/// address, is the target. The table follows the dispatch directly.
+		/// </summary>
+		public void CodeJumpTable(IRegister regSelector, IRiscJumpTable jumpTable)
+		{
+			JumpTable jt = jumpTable as JumpTable;
+			IRegister regTable = RegMan.AllocateRegister(RegisterType.Gp);
+			IRegister regEntry = RegMan.AllocateRegister(RegisterType.Gp);
+
+			// No constant table may come between the ADR and the jump table.
+			CheckConstantTableReach(20 + jt.CodeSize);
+
+			IRegister regIndex = regSelector;
+			if (jt.Start != 0)
+			{
+				this.CodeOperatorConst(Operator.Minus, jt.TypeClass, regSelector, jt.Start, ref regEntry);
+				regIndex = regEntry;
+			}
+
+			uint nInstr = 0x10000000u; // ADR: the table lies 4 instructions ahead
+			SetBits(ref nInstr, 5, 19, 4);
+			SetRd(ref nInstr, regTable);
+			this.AppendInstruction(nInstr);
+
+			this.CodeLoad(TypeClass.DWORD, regTable, regIndex, 0, regEntry, 2);
+
+			nInstr = 0x8B20C000u; // ADD (extended register, SXTW)
+			SetRm(ref nInstr, regEntry);
+			SetRn(ref nInstr, regTable);
+			SetRd(ref nInstr, regTable);
+			this.AppendInstruction(nInstr);
+
+			nInstr = 0xD61F0000u; // BR
+			SetRn(ref nInstr, regTable);
+			this.AppendInstruction(nInstr);
+
+			this.AppendInstruction(jt);
+			jt.UseLabels(this._code);
+
+			this.FreeRegister(regEntry);
+			this.FreeRegister(regTable);
+		}
 		#endregion
 
 		#region Constant Tables
@@ -398,6 +446,72 @@ namespace PELTELOR.ElreVia.CodeARM64
 
 				nCurrentOffset += (int)entry.CodeSize;
 			}
+		}
+
+		/// <summary>
+		/// The code offset a new table starts at: the size of the code so far. Branches count
+		/// with their long form until they are coded.
+		/// </summary>
+		private int CalculateConstantTableStartOffset()
+		{
+			IList<IRiscCompiledCodeEntry> lCode = this._code.InstructionList;
+			if (this._codeCounted != this._code)
+			{
+				this._codeCounted = this._code;
+				this._nCountedEntries = 0;
+				this._nCountedSize = 0;
+			}
+			for (; this._nCountedEntries < lCode.Count; this._nCountedEntries++)
+				this._nCountedSize += (int)lCode[this._nCountedEntries].CodeSize;
+			return this._nCountedSize;
+		}
+
+		/// <summary>
+		/// Places the current constant table at the end of the code, with a branch over it when
+		/// asked, and returns its index in the instruction list.
+		/// </summary>
+		private int AppendConstantTable(bool bJumpOver)
+		{
+			IConstantTable ct = this.CurrentConstantTable;
+			if (bJumpOver)
+				this._code.AppendEntry(new Instruction(BranchInstruction.MakeUnconditionalBranch(4 + (int)ct.CodeSize)));
+			return this._code.AppendEntry(ct);
+		}
+
+		/// <summary>
+		/// Bytes kept free below s_uiMaxPCRelativeOffset: the register pushes of a prolog are
+		/// inserted after the code behind them has been counted.
+		/// </summary>
+		private const int s_nConstantTableReserve = 512;
+
+		/// <summary>
+		/// New scheme: when code of uiSize bytes would put the current table out of reach of its
+		/// first load, the table is placed here with a branch over it and a new one is opened.
+		/// </summary>
+		private void CheckConstantTableReach(uint uiSize)
+		{
+			NewConstantTable ct = this.CurrentConstantTable as NewConstantTable;
+			if (ct == null || ct.Count == 0)
+				return;
+
+			long lReach = CalculateConstantTableStartOffset() + uiSize + 4 + ct.CodeSize - ct.StartOffset;
+			if (lReach + s_nConstantTableReserve > s_uiMaxPCRelativeOffset)
+			{
+				ct.InstructionIndex = AppendConstantTable(true);
+				this._constantTables.Add(new NewConstantTable(CalculateConstantTableStartOffset()));
+			}
+		}
+
+		/// <summary>
+		/// Loads a 64 bit address through the current constant table (LDR literal).
+		/// </summary>
+		private void CodeLoadAddressConstant(IRegister reg, ulong ulAddress, int iArea)
+		{
+			ConstantTableEntry cte = new ConstantTableEntry(ulAddress, iArea);
+			this.CurrentConstantTable.AddEntry(cte);
+			uint nInstr = 0x58000000u; // LDR (literal, 64 bit)
+			SetRt(ref nInstr, reg);
+			this.AppendInstruction(new LoadPCRelativeInstruction(nInstr, cte, this._constantTables.Count - 1));
 		}
 		#endregion
 
@@ -615,9 +729,246 @@ namespace PELTELOR.ElreVia.CodeARM64
 			this._globaldatainfo.Invalidate();
 			this.FreeRegister(regCallAddress);
 		}
+
+		public void CodeReturn(IRegister regAddress)
+		{
+			uint nInstr = 0xD65F0000u; // RET
+			SetRn(ref nInstr, regAddress);
+			this.AppendInstruction(nInstr);
+		}
 		#endregion
 
 		#region Load and store instructions 
+		public void AppendInstruction(uint nInstr)
+		{
+			this.AppendInstruction(new Instruction(nInstr));
+		}
+
+		public void AppendInstruction(IRiscCompiledCodeEntry entry)
+		{
+			CheckConstantTableReach(entry.CodeSize);
+			this._code.AppendEntry(entry);
+		}
+
+		/// <summary>
+		/// Pushes the registers, 16 bytes a step: two registers of a kind by STP (the first at the
+		/// lower address), a lone one by STR.
+		/// </summary>
+		public void CodePush(params IRegister[] regs)
+		{
+			foreach (IRegister[] step in GetPushSteps(regs))
+			{
+				this.AppendInstruction(MakePushPop(step, true));
+				RecordCodegenStack(16);
+			}
+		}
+
+		/// <summary>
+		/// Undoes CodePush of the same registers.
+		/// </summary>
+		public void CodePop(params IRegister[] regs)
+		{
+			List<IRegister[]> steps = GetPushSteps(regs);
+			for (int i = steps.Count - 1; i >= 0; i--)
+			{
+				this.AppendInstruction(MakePushPop(steps[i], false));
+				RecordCodegenStack(-16);
+			}
+		}
+
+		/// <summary>
+		/// Pushes the registers into the prolog placeholder; returns the bytes pushed.
+		/// </summary>
+		private int CodePrologPush(MultipleInstructionEntry mie, IRegister[] regs)
+		{
+			int nBytes = 0;
+			foreach (IRegister[] step in GetPushSteps(regs))
+			{
+				mie.AddInstruction(MakePushPop(step, true));
+				nBytes += 16;
+			}
+			return nBytes;
+		}
+
+		private List<IRegister[]> GetPushSteps(IRegister[] regs)
+		{
+			List<IRegister[]> steps = new List<IRegister[]>();
+			for (int i = 0; i < regs.Length; i++)
+			{
+				if (i + 1 < regs.Length && regs[i + 1].Type == regs[i].Type)
+					steps.Add(new IRegister[] { regs[i], regs[++i] });
+				else
+					steps.Add(new IRegister[] { regs[i] });
+			}
+			return steps;
+		}
+
+		private uint MakePushPop(IRegister[] step, bool bPush)
+		{
+			uint nInstr;
+			if (step.Length == 2)
+			{
+				nInstr = bPush ? 0xA9800000u : 0xA8C00000u; // STP pre-index, LDP post-index (X)
+				if (step[0].Type == RegisterType.Floating)
+					nInstr ^= 0xC4000000u; // D registers
+				SetImm7S(ref nInstr, bPush ? -2 : 2);
+				SetRt2(ref nInstr, step[1]);
+			}
+			else
+			{
+				nInstr = bPush ? 0xF8000C00u : 0xF8400400u; // STR pre-index, LDR post-index (X)
+				if (step[0].Type == RegisterType.Floating)
+					nInstr |= 0x04000000u; // D register
+				SetImm9S(ref nInstr, bPush ? -16 : 16);
+			}
+			SetRn(ref nInstr, R_SP);
+			SetRt(ref nInstr, step[0]);
+			return nInstr;
+		}
+
+		private void RecordCodegenStack(int nBytes)
+		{
+			this._nCodegenStack += nBytes;
+			if (this._nCodegenStack > this._nMaxCodegenStack)
+				this._nMaxCodegenStack = this._nCodegenStack;
+		}
+
+		private void CodeAllocateStack(int nSize)
+		{
+			if (nSize > 0)
+				CodeAddSubImmediate(true, R_SP, nSize, R_SP, true);
+		}
+
+		private void CodeFreeStack(int nSize)
+		{
+			if (nSize > 0)
+				CodeAddSubImmediate(false, R_SP, nSize, R_SP, true);
+		}
+
+		/// <summary>
+		/// ADD/SUB (immediate) of up to 24 bits: the part above bit 11 shifted by 12, then the rest.
+		/// A negative value swaps ADD and SUB.
+		/// </summary>
+		private void CodeAddSubImmediate(bool bSub, IRegister regSource, long lValue, IRegister regDest, bool b64Bit)
+		{
+			if (lValue < 0)
+			{
+				bSub = !bSub;
+				lValue = -lValue;
+			}
+			Assert(lValue <= 0xFFFFFF, "Invalid immediate");
+
+			uint uiHigh = (uint)(lValue >> 12) & 0xFFFu;
+			uint uiLow = (uint)lValue & 0xFFFu;
+			uint nBase = bSub ? 0x51000000u : 0x11000000u; // SUB/ADD (immediate, 32 bit)
+			SetBit(ref nBase, 31, b64Bit);
+			if (uiHigh != 0)
+			{
+				uint nInstr = nBase;
+				SetBit(ref nInstr, 22, true);
+				SetImm12U(ref nInstr, uiHigh);
+				SetRn(ref nInstr, regSource);
+				SetRd(ref nInstr, regDest);
+				this.AppendInstruction(nInstr);
+				regSource = regDest;
+			}
+			if (uiLow != 0 || uiHigh == 0)
+			{
+				uint nInstr = nBase;
+				SetImm12U(ref nInstr, uiLow);
+				SetRn(ref nInstr, regSource);
+				SetRd(ref nInstr, regDest);
+				this.AppendInstruction(nInstr);
+			}
+		}
+
+		/// <summary>
+		/// Loads regValue from [regBase + nOffset], or from [regBase + regIndex LSL nScale].
+		/// </summary>
+		public void CodeLoad(TypeClass tc, IRegister regBase, IRegister regIndex, int nOffset, IRegister regValue, int nScale = -1)
+		{
+			CodeLoadStore(true, tc, regBase, regIndex, nOffset, regValue, nScale);
+		}
+
+		/// <summary>
+		/// Stores regValue to [regBase + nOffset], or to [regBase + regIndex LSL nScale].
+		/// </summary>
+		public void CodeStore(TypeClass tc, IRegister regBase, IRegister regIndex, int nOffset, IRegister regValue, int nScale = -1)
+		{
+			CodeLoadStore(false, tc, regBase, regIndex, nOffset, regValue, nScale);
+		}
+
+		private void CodeLoadStore(bool bLoad, TypeClass tc, IRegister regBase, IRegister regIndex, int nOffset, IRegister regValue, int nScale)
+		{
+			int nSize = GetTypeSize(tc);
+			Assert(nSize > 0 && CheckTypeSize(nSize), "Invalid type size");
+			uint nInstr = 0x39000000u; // STRB (unsigned offset)
+			SetBits(ref nInstr, 30, 2, (uint)System.Numerics.BitOperations.Log2((uint)nSize));
+			SetBit(ref nInstr, 26, regValue.Type == RegisterType.Floating);
+			SetBit(ref nInstr, 22, bLoad);
+
+			if (regIndex != null)
+			{
+				// register offset, LSL #0 or LSL #log2(size)
+				Assert(nOffset == 0 && (nScale <= 0 || (1 << nScale) == nSize), "Invalid index scale");
+				nInstr = (nInstr & ~0x01000000u) | 0x00206800u;
+				SetBit(ref nInstr, 12, nScale > 0);
+				SetRm(ref nInstr, regIndex);
+			}
+			else if (nOffset >= 0 && nOffset % nSize == 0 && FitsInUnsigned12((uint)(nOffset / nSize)))
+			{
+				SetImm12U(ref nInstr, (uint)(nOffset / nSize));
+			}
+			else if (FitsInUnscaledOffset(nOffset))
+			{
+				// LDUR/STUR
+				nInstr &= ~0x01000000u;
+				SetImm9S(ref nInstr, nOffset);
+			}
+			else
+			{
+				Assert(false, "Invalid load/store offset");
+			}
+
+			SetRn(ref nInstr, regBase);
+			SetRt(ref nInstr, regValue);
+			this.AppendInstruction(nInstr);
+		}
+
+		/// <summary>
+		/// MOVZ and MOVK for each non-zero halfword (W for 32 bit types); an FPU register gets the
+		/// bits through a general purpose register.
+		/// </summary>
+		public void CodeLoadConstant(long l, TypeClass tc, IRegister reg)
+		{
+			if (reg.Type == RegisterType.Floating)
+			{
+				TypeClass tcBits = IsLType(tc) ? TypeClass.LWORD : TypeClass.DWORD;
+				IRegister regTemp = RegMan.AllocateRegister(RegisterType.Gp);
+				CodeLoadConstant(l, tcBits, regTemp);
+				CodeMoveToFPU(regTemp, reg, tcBits);
+				this.FreeRegister(regTemp);
+				return;
+			}
+
+			bool b64Bit = IsLType(tc);
+			ulong ulValue = b64Bit ? (ulong)l : (uint)l;
+			uint nMov = b64Bit ? 0xD2800000u : 0x52800000u; // MOVZ
+			for (int nHalfword = 0; nHalfword < (b64Bit ? 4 : 2); nHalfword++)
+			{
+				ushort usValue = (ushort)(ulValue >> (16 * nHalfword));
+				if (usValue == 0 && !(nHalfword == 0 && ulValue == 0))
+					continue;
+
+				uint nInstr = nMov;
+				SetBits(ref nInstr, 21, 2, (uint)nHalfword);
+				SetImm16(ref nInstr, usValue);
+				SetRd(ref nInstr, reg);
+				this.AppendInstruction(nInstr);
+				nMov |= 0x20000000u; // MOVK for the following halfwords
+			}
+		}
+
 		public void CodeMove(IRegister regSource, IRegister regDest)
 		{
 			if (regDest == regSource)
@@ -628,7 +979,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 				uint nInstr;
 				// Register 31 means SP in ADD but the zero register in ORR, so a move that
 				// involves SP has to use ADD #0.
-				if (regSource == this.R_SP || regDest == this.R_SP)
+				if (regSource == R_SP || regDest == R_SP)
 				{
 					nInstr = 0x91000000u; // ADD (immediate, 64 bit)
 					this.SetRd(ref nInstr, regDest);
@@ -722,6 +1073,29 @@ namespace PELTELOR.ElreVia.CodeARM64
 		#endregion
 
 		#region Access Operators
+		/// <summary>
+		/// Plus and Minus of two registers (ADD/SUB shifted register), width from the type.
+		/// </summary>
+		public void CodeOperator(Operator op, TypeClass tc, IRegister reg1, IRegister reg2, ref IRegister regDest)
+		{
+			Assert(op == Operator.Plus || op == Operator.Minus, "Operator not supported");
+			uint nInstr = op == Operator.Minus ? 0x4B000000u : 0x0B000000u;
+			SetBit(ref nInstr, 31, this.IsLType(tc));
+			SetRm(ref nInstr, reg2);
+			SetRn(ref nInstr, reg1);
+			SetRd(ref nInstr, regDest);
+			this.AppendInstruction(nInstr);
+		}
+
+		/// <summary>
+		/// Plus and Minus of a register and a constant (ADD/SUB immediate); SP may be the source.
+		/// </summary>
+		public void CodeOperatorConst(Operator op, TypeClass tc, IRegister reg, long l, ref IRegister regDest)
+		{
+			Assert(op == Operator.Plus || op == Operator.Minus, "Operator not supported");
+			CodeAddSubImmediate(op == Operator.Minus, reg, l, regDest, this.IsLType(tc));
+		}
+
 		public void CodeIncrement(IRegister Reg, byte byCount)
 		{
 			this.CodeOperatorConst(Operator.Plus, TypeClass.DWORD, Reg, byCount, ref Reg);

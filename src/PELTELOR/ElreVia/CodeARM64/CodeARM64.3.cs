@@ -63,6 +63,68 @@ namespace PELTELOR.ElreVia.CodeARM64
         }
 
         /// <summary>
+        /// Condition code of a compare of integers. bNegate gives the complement's code.
+        /// </summary>
+        public static Condition TranslateCondition(Operator op, bool bSigned, bool bNegate)
+        {
+            if (bNegate)
+                op = NegateCondition(op);
+            switch (op)
+            {
+                case Operator.Equal:
+                    return Condition.EQ;
+                case Operator.NotEqual:
+                    return Condition.NE;
+                case Operator.Less:
+                    return bSigned ? Condition.LT : Condition.LO;
+                case Operator.LessOrEqual:
+                    return bSigned ? Condition.LE : Condition.LS;
+                case Operator.Greater:
+                    return bSigned ? Condition.GT : Condition.HI;
+                case Operator.GreaterOrEqual:
+                    return bSigned ? Condition.GE : Condition.HS;
+                default:
+                    return Condition.None;
+            }
+        }
+
+        /// <summary>
+        /// Condition code after FCMP. The U-operators are also true when a side is NaN (flags
+        /// 0011); the others are false then. Equal and not equal have one code each: EQ (false
+        /// for NaN) and NE (true for NaN).
+        /// </summary>
+        public static Condition TranslateConditionUnordered(Operator op)
+        {
+            switch (op)
+            {
+                case Operator.Equal:
+                case Operator.UEqual:
+                    return Condition.EQ;
+                case Operator.NotEqual:
+                case Operator.UNotEqual:
+                    return Condition.NE;
+                case Operator.Less:
+                    return Condition.MI;
+                case Operator.ULess:
+                    return Condition.LT;
+                case Operator.LessOrEqual:
+                    return Condition.LS;
+                case Operator.ULessOrEqual:
+                    return Condition.LE;
+                case Operator.Greater:
+                    return Condition.GT;
+                case Operator.UGreater:
+                    return Condition.HI;
+                case Operator.GreaterOrEqual:
+                    return Condition.GE;
+                case Operator.UGreaterOrEqual:
+                    return Condition.HS;
+                default:
+                    return Condition.None;
+            }
+        }
+
+        /// <summary>
         /// CSET is coded as CSINC Rd, ZR, ZR with the condition inverted. Flipping bit 0 of an
         /// ARM64 condition code gives its opposite, for example EQ 0000 becomes NE 0001, so the
         /// result is 1 exactly when cond holds.

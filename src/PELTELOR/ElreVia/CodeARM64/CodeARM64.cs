@@ -5,7 +5,6 @@ using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.TargetSettings;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Compiler.Exceptions;
 
 namespace PELTELOR.ElreVia.CodeARM64
 {
@@ -45,6 +44,10 @@ namespace PELTELOR.ElreVia.CodeARM64
         // bit operations
         Int64Union _unionOpConst;
         Int64Union _unionJump = Int64Union.Empty();
+        // code size counted so far, for the reach of the constant tables
+        private IRiscCompiledCode5 _codeCounted = null;
+        private int _nCountedEntries;
+        private int _nCountedSize;
         #endregion
 
         #region Properties
@@ -88,7 +91,7 @@ namespace PELTELOR.ElreVia.CodeARM64
             set { _options.MotorolaByteOrder = value; }
         }
 
-        public void DefineBreakpoint(IExprement expr)
+        public void DefineBreakpoint(IExpression expr)
         {
             _code.DefineBreakpoint(expr);
             // The pending breakpoint is expected to implement IBreakpoint2; the cast yields null

@@ -1,9 +1,9 @@
 using System.IO;
 using System.Text;
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
     /// <summary>
     /// Implements IRiscCompiledCodeEntry for branch instructions

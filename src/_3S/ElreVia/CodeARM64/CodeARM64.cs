@@ -7,14 +7,14 @@ using System.Linq;
 
 using System.Reflection;
 
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.LanguageModel;
 
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Utilities;
 
 
 
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
 	public partial class CodeARM64
         : IRiscBackEnd12
@@ -207,7 +207,7 @@ namespace _3S.ElreVia.CodeARM64
             }
 
             // Loading into an occupied return register would overwrite a live value.
-            Assert(rReturnType.Usage == RegisterUsage.Free, "Register already in use");
+            Assert(rReturnType.Usage == Usage.Free, "Register already in use");
 
             //Load variable to register
             CodeLoad(tcRet, R_FP, null, varOutput.DataLocation.Offset, rReturnType);

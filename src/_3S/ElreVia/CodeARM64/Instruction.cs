@@ -1,8 +1,8 @@
-using _3S.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.LanguageModel;
 using System.IO;
 using System.Text;
 
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
     /// <summary>
     /// Permanent entry. Single instructions.

@@ -1,8 +1,8 @@
 using System.IO;
 using System.Text;
-using _3S.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.LanguageModel;
 
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
     /// <summary>
     /// Implements IRiscCompiledCodeEntry for a jump table. A jump table contains one entry for each result of the functioncall. 

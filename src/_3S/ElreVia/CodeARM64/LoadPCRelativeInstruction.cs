@@ -1,4 +1,4 @@
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
     /// <summary>
     /// Derives from instruction and adds information for a constant table entry

@@ -1,9 +1,9 @@
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
-using _3S.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.LanguageModel;
 
-namespace _3S.ElreVia.CodeARM64
+namespace PELTELOR.ElreVia.CodeARM64
 {
     /// <summary>
     /// Used to write multiple instructions as one constant entry
