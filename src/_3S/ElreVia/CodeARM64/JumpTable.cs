@@ -113,23 +113,23 @@ namespace PELTELOR.ElreVia.CodeARM64
 
 
             uint referencePoint = CodeSize;
+            bool bResolved = false;
 
             for (int i = 0; i < m_arLabels.Length; ++i)
             {
-                // Only the first slot with a matching label is filled. Other case values sharing
-                // the same label stay unresolved by this call.
+                // Every slot with a matching label is filled, so case values sharing a label
+                // all jump to it.
                 if (m_arLabels[i] == stLabel)
                 {
                     // The offset is relative to the table start. Adding CodeSize turns a distance
                     // measured from the table's end into one measured from its start. For example,
                     // a table of 4 entries (16 bytes) with a distance of 8 gives 24.
                     m_arOffsets[i] = (int)(referencePoint + nDistance);
-
-                    return true;
+                    bResolved = true;
                 }
             }
 
-            return false;
+            return bResolved;
         }
 
         /// <summary>
