@@ -16,24 +16,24 @@ namespace CodeARM64.Tests
             var be = host.BackEnd;
             host.Compile(() =>
             {
-                be.GetGlobalDataPointer(TypeClass.DWORD, 0x1000, 1, out _);
+                be.AppendComment("loop");
+                be.DefineLabel("L");
                 be.DefineBreakpoint(new LiteralExpression(0, new DataType(TypeClass.DWORD)));
-                IRegister reg = be.AllocateGPRegister();
-                be.CodeLoadConstant(1, TypeClass.DWORD, reg);
-                be.FreeRegister(reg);
+                be.CodeJump(host.Gp(1), "L", true);
+                be.GetGlobalDataPointer(TypeClass.DWORD, 0x1000, 1, out _);
             });
             string[] lines = host.Code.Listing.Replace("\r", "").Split('\n');
             Assert.Equal(new[] {
                 "00000000    A9BF7BFD:\tstp\tx29, x30, [sp, #-16]!",
                 "00000004    910003FD:\tmov\tx29, sp",
-                "00000008    F81F0FF3:\tstr\tx19, [sp, #-16]!",
-                "0000000C    580000BA:\tldr\tx26, 0x20",
-                "00000010 BP 52800033:\tmov\tw19, #0x1",
-                "00000014    F84107F3:\tldr\tx19, [sp], #16",
-                "00000018    A8C17BFD:\tldp\tx29, x30, [sp], #16",
-                "0000001C    D65F03C0:\tret",
+                ";loop",
+                "00000008 BP 7100003F:\tcmp\tw1, #0x0",
+                "0000000C    54FFFFE0:\tb.eq\t0x8",
+                "00000010    5800007A:\tldr\tx26, 0x1c",
+                "00000014    A8C17BFD:\tldp\tx29, x30, [sp], #16",
+                "00000018    D65F03C0:\tret",
                 ";Begin constanttable",
-                "00000020\t0000000000001000",
+                "0000001C\t0000000000001000",
                 ";End constanttable" }, lines.Where(l => l.Length > 0));
         }
 

@@ -739,12 +739,12 @@ namespace PELTELOR.ElreVia.CodeARM64
 		#endregion
 
 		#region Load and store instructions 
-		public void AppendInstruction(uint nInstr)
+		private void AppendInstruction(uint nInstr)
 		{
 			this.AppendInstruction(new Instruction(nInstr));
 		}
 
-		public void AppendInstruction(IRiscCompiledCodeEntry entry)
+		private void AppendInstruction(IRiscCompiledCodeEntry entry)
 		{
 			CheckConstantTableReach(entry.CodeSize);
 			this._code.AppendEntry(entry);
