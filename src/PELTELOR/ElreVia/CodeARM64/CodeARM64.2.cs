@@ -864,18 +864,17 @@ namespace PELTELOR.ElreVia.CodeARM64
 			SetBit(ref nBase, 31, b64Bit);
 			if (uiHigh != 0)
 			{
-				uint nInstr = nBase;
-				SetBit(ref nInstr, 22, true);
-				SetImm12U(ref nInstr, uiHigh);
-				SetRn(ref nInstr, regSource);
-				SetRd(ref nInstr, regDest);
-				this.AppendInstruction(nInstr);
+				AppendImmediate(uiHigh, true);
 				regSource = regDest;
 			}
 			if (uiLow != 0 || uiHigh == 0)
+				AppendImmediate(uiLow, false);
+
+			void AppendImmediate(uint uiImm12, bool bShift)
 			{
 				uint nInstr = nBase;
-				SetImm12U(ref nInstr, uiLow);
+				SetBit(ref nInstr, 22, bShift); // LSL #12
+				SetImm12U(ref nInstr, uiImm12);
 				SetRn(ref nInstr, regSource);
 				SetRd(ref nInstr, regDest);
 				this.AppendInstruction(nInstr);
