@@ -153,8 +153,8 @@ namespace CodeARM64.Tests
         {
             var host = new TestHost();
             uint[] words = host.Compile(() => host.BackEnd.InitCPPInstancePointer(24));
-            // ldr x19, [x27]; ldur x19, [x19, #-8]; sub w27, w27, w19; str x27, [x29, #24]
-            TestHost.Find(words, 0xF9400373, 0xF85F8273, 0x4B13037B, 0xF9000FBB);
+            // ldr x19, [x27]; ldur x19, [x19, #-8]; sub x27, x27, x19; str x27, [x29, #24]
+            TestHost.Find(words, 0xF9400373, 0xF85F8273, 0xCB13037B, 0xF9000FBB);
         }
 
         [Fact]

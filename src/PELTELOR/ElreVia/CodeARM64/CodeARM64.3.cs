@@ -502,7 +502,7 @@ namespace PELTELOR.ElreVia.CodeARM64
             CodeLoad(TypeClass.TypePointer, reg, null, -8, reg);
             // The value loaded from [R_IP - 8] is subtracted from R_IP, and the difference is
             // stored as the instance pointer.
-            CodeOperator(Operator.Minus, TypeClass.TypeDInt, R_IP, reg, ref R_IP);
+            CodeOperator(Operator.Minus, TypeClass.TypePointer, R_IP, reg, ref R_IP);
             // 3. store R_P -> [R_FP + nInstancePtrOffset]
             CodeStore(TypeClass.TypePointer, R_FP, null, nInstancePtrOffset, R_IP);
             FreeRegister(reg);
