@@ -552,7 +552,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 		public void CodeJump(String stLabel)
 		{
 			this._globaldatainfo.Invalidate();
-			this.AppendInstruction(new BranchInstruction(0));
+			this.AppendInstruction(new BranchInstruction(Operator.None));
 			this._code.UseLabel(stLabel);
 		}
 
@@ -650,7 +650,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 				// X27 carries the caller's SP for a possible varargs call. When X27 is already
 				// live it is pushed first, so the SP value it must hold is the SP from before that
 				// push: SP plus the stack alignment.
-				if (regPrm.Usage > 0)
+				if (regPrm.Usage != Usage.Free)
 				{
 					CodePush(regPrm);
 					this.CodeOperatorConst(Operator.Plus, TypeClass.POINTER, R_SP, this._nStackAlignment, ref regPrm);
@@ -665,13 +665,13 @@ namespace PELTELOR.ElreVia.CodeARM64
 				foreach (IRegister reg in this.RegMan.GetRegisterList(RegisterType.GeneralPurpose))
 				{
 					// push only those which are used and destroyed by the C code
-					if (reg.Usage > 0 && !IsCalleeSavedRegister(reg) && reg != regPrm)
+					if (reg.Usage != Usage.Free && !IsCalleeSavedRegister(reg) && reg != regPrm)
 						this._gpRegsToSave.Add(reg);
 				}
 				foreach (IRegister reg in this.RegMan.GetRegisterList(RegisterType.Floating))
 				{
 					// push only those which are used and destroyed by the C code
-					if (reg.Usage > 0 && !IsCalleeSavedRegister(reg)) 
+					if (reg.Usage != Usage.Free && !IsCalleeSavedRegister(reg)) 
 						this._fpuRegsToSave.Add(reg);
 				}
 

@@ -602,12 +602,12 @@ namespace PELTELOR.ElreVia.CodeARM64
             // give result to caller
             IVariable varReturn;
             TypeClass tcOut = DetermineOutputType(signToCall, out varReturn);
-            IRegister regRet = RegMan.GetRegister(0, IsReal(tcOut) ? RegisterType.FPU : RegisterType.Generic);
+            IRegister regRet = RegMan.GetRegister((uint)R.R0, IsReal(tcOut) ? RegisterType.FPU : RegisterType.Generic);
             // If register 0 of the result type is still live in the caller's level, popping would
             // overwrite the result. The result is first copied to a fresh register, and that
             // register is freed during the pop so it is not saved or restored with the others,
             // then marked used again.
-            if (regRet.Usage > 0)
+            if (regRet.Usage != Usage.Free)
             {
                 // return register is still in use, move the result
                 IRegister regMoveTo = AllocateRegister(tcOut);
@@ -714,21 +714,21 @@ namespace PELTELOR.ElreVia.CodeARM64
         void CodePushAllUsedRegisters()
         {
             var list1 =
-                RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage > 0).OrderBy(
+                RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(
                     reg => reg.Num);
             CodePush(list1.ToArray());
 
-            var list2 = RegMan.GetRegisterList(RegisterType.FPU).Cast<IRegister>().Where(x => x.Usage > 0).OrderBy(
+            var list2 = RegMan.GetRegisterList(RegisterType.FPU).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(
                     reg => reg.Num);
             CodePush(list2.ToArray());
         }
 
         void CodePopAllUsedRegisters()
         {
-            var list1 = RegMan.GetRegisterList(RegisterType.FPU).Cast<IRegister>().Where(x => x.Usage > 0).OrderBy(reg => reg.Num);
+            var list1 = RegMan.GetRegisterList(RegisterType.FPU).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(reg => reg.Num);
             CodePop(list1.ToArray());
 
-            var list2 = RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage > 0).OrderBy(reg => reg.Num); ;
+            var list2 = RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(reg => reg.Num); ;
             CodePop(list2.ToArray());
         }
 

@@ -61,7 +61,7 @@ namespace PELTELOR.ElreVia.CodeARM64
         private IScope Scope => _scope;
         private IConstantTable CurrentConstantTable => _constantTables.Last();
 
-        private IRegister R_PRM => RegMan.GetRegister(0, RegisterType.Gp);
+        private IRegister R_PRM => RegMan.GetRegister((uint)R.R0, RegisterType.Gp);
 
         public bool bVersionGreaterEqualV351700 => CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 17, 0);
 
@@ -132,14 +132,14 @@ namespace PELTELOR.ElreVia.CodeARM64
             // unused; otherwise a fresh register of the right kind comes from the current manager.
             IRegister reg = NextRegister;
             if (IsReal(tc)) {
-                if ((reg != null) && (reg.Type == RegisterType.Fpu) && (reg.Usage == 0)) {
+                if ((reg != null) && (reg.Type == RegisterType.Fpu) && (reg.Usage == Usage.Free)) {
                     reg.Use();
                     return reg;
                 }
 
                 return RegMan.AllocateRegister(RegisterType.Fpu);
             } else {
-                if ((reg != null) && (reg.Type == RegisterType.Gp) && (reg.Usage == 0)) {
+                if ((reg != null) && (reg.Type == RegisterType.Gp) && (reg.Usage == Usage.Free)) {
                     reg.Use();
                     return reg;
                 }
