@@ -210,7 +210,7 @@ namespace PELTELOR.ElreVia.CodeARM64
         {
             // Distance is divided by 4 before the range check. The 19 bit form therefore reaches
             // about ±1 MB, and the 26 bit form about ±128 MB.
-            return BitHelper.FitsInSigned((int)(nDistance >> 2), 19);
+            return BitHelper.FitsInSigned(nDistance >> 2, 19);
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace PELTELOR.ElreVia.CodeARM64
         /// <returns></returns>
         public static bool FitsInJumpOffset26(int nDistance)
         {
-            return BitHelper.FitsInSigned((int)(nDistance >> 2), 26);
+            return BitHelper.FitsInSigned(nDistance >> 2, 26);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 			// address.
 			if (_globaldatainfo.IsAreaValid(iArea))
 			{
-				int nNewOffset = (nAddress - _globaldatainfo.CurrentLoadedAddress);
+				int nNewOffset = nAddress - _globaldatainfo.CurrentLoadedAddress;
 				if (FitsInLoadStoreOffset(tc, nNewOffset))
 				{
 					nOffset = nNewOffset;
@@ -27,7 +27,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 				}
 			}
 
-			IBreakpoint2 bp = (_code.PendingBreakpoint as IBreakpoint2);
+			IBreakpoint2 bp = _code.PendingBreakpoint as IBreakpoint2;
             if(null != bp)
 			{
 				// GP is about to be reloaded, so a pending breakpoint must not rely on the earlier
@@ -60,13 +60,13 @@ namespace PELTELOR.ElreVia.CodeARM64
 				case 2:
 					// The misalignment check depends only on the data size. Sizes not listed here,
 					// such as 1, are reported as aligned.
-					bMisaligned = !((nAddress % 2 == 0) ? true : false);
+					bMisaligned = nAddress % 2 != 0;
 					break;
 				case 4:
-					bMisaligned = !((nAddress % 4 == 0) ? true : false);
+					bMisaligned = nAddress % 4 != 0;
 					break;
 				case 8:
-					bMisaligned = !((nAddress % 8 == 0) ? true : false);
+					bMisaligned = nAddress % 8 != 0;
 					break;
 			}
 			return GetGlobalDataPointer(tc, nAddress, iArea, out nOffset);
@@ -291,7 +291,7 @@ namespace PELTELOR.ElreVia.CodeARM64
 							// The distance is the label-to-branch distance plus 4, and it must
 							// match the convention BranchInstruction uses when it encodes its
 							// displacement.
-							int nNewDistance = (this._code.GetDistance(nLabelIndex, nJmpIdx)) + 4;
+							int nNewDistance = this._code.GetDistance(nLabelIndex, nJmpIdx) + 4;
 
 							if (nNewDistance != nCurrentDistance)
 							{
@@ -535,11 +535,11 @@ namespace PELTELOR.ElreVia.CodeARM64
 			Operator nOp;
 			if (bJumpIfFalse)
 			{
-				nOp = Core.LanguageModel.Operator.Equal;
+				nOp = Operator.Equal;
 			}
 			else
 			{
-				nOp = Core.LanguageModel.Operator.NotEqual;
+				nOp = Operator.NotEqual;
 			}
 			this.AppendInstruction(new BranchInstruction(nOp));
 			this._code.UseLabel(stLabel);
@@ -1109,12 +1109,12 @@ namespace PELTELOR.ElreVia.CodeARM64
 			this.FrontEnd.CodeMemcopy(RegSrc, RegDest, count);
 		}
 
-		public bool HasDirectAccess(TypeClass tc, ElreVia.Core.LanguageModel.Access access)
+		public bool HasDirectAccess(TypeClass tc, Access access)
 		{
 			return true;
 		}		
 
-		public void CodeRegisterBitAccess(IRegister regSrc, IRegister regDest, ElreVia.Core.LanguageModel.Access access, int nBitNr)
+		public void CodeRegisterBitAccess(IRegister regSrc, IRegister regDest, Access access, int nBitNr)
 		{
 			this.Assert(false, "Invalid bit access!");
 		}

@@ -154,7 +154,7 @@ namespace PELTELOR.ElreVia.CodeARM64
             }
 
             // Rd = 31 throws the result away, so this SUBS only sets the flags, which is CMP.
-            SetRd(ref ui, (uint)31);
+            SetRd(ref ui, 31);
             SetRn(ref ui, reg1);
             SetRm(ref ui, reg2);
 
@@ -728,7 +728,7 @@ namespace PELTELOR.ElreVia.CodeARM64
             var list1 = RegMan.GetRegisterList(RegisterType.FPU).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(reg => reg.Num);
             CodePop(list1.ToArray());
 
-            var list2 = RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(reg => reg.Num); ;
+            var list2 = RegMan.GetRegisterList(RegisterType.Generic).Cast<IRegister>().Where(x => x.Usage != Usage.Free).OrderBy(reg => reg.Num);
             CodePop(list2.ToArray());
         }
 

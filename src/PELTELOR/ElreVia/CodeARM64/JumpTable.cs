@@ -48,7 +48,7 @@ namespace PELTELOR.ElreVia.CodeARM64
             for (int i = 0; i < m_arOffsets.Length; ++i)
             {
                 // Each entry is a 32 bit offset. Entries whose label never resolves stay 0.
-                bw.Write((int)m_arOffsets[i]);
+                bw.Write(m_arOffsets[i]);
             }
         }
 
