@@ -386,9 +386,9 @@ namespace PELTELOR.ElreVia.CodeARM64
 					nOffset = nOffset / 4;
 					Assert(FitsInUnsigned19((uint)nOffset), "Error: pc-relative load offset out of range");
 
-					uint nInstr = instruction.Insruction;
+					uint nInstr = instruction.Instruction;
 					SetBits(ref nInstr, 5, 19, (uint)nOffset);
-					instruction.Insruction = nInstr;
+					instruction.Instruction = nInstr;
 				}
 
 				// The running offset has to advance after the entry is examined, so that each load
@@ -439,9 +439,9 @@ namespace PELTELOR.ElreVia.CodeARM64
 					else
 						Assert(FitsInUnsigned19((uint)nOffset), "Error: pc-relative load offset out of range");
 
-					uint nInstr = instruction.Insruction;
+					uint nInstr = instruction.Instruction;
 					SetBits(ref nInstr, 5, 19, (uint)nOffset);
-					instruction.Insruction = nInstr;
+					instruction.Instruction = nInstr;
 				}
 
 				nCurrentOffset += (int)entry.CodeSize;

@@ -34,7 +34,7 @@ namespace PELTELOR.ElreVia.CodeARM64
         /// <summary>
         /// Returns or sets the instruction
         /// </summary>
-        public uint Insruction
+        public uint Instruction
         {
             // Setter allows the load instruction to be re-encoded after the constant table offset
             // is known.
