@@ -118,12 +118,12 @@ namespace PELTELOR.ElreVia.CodeARM64
 
 			if (bSystemEntry && (cpou.Name != "__RELOCATE__CODE"))
 			{
-				ISignature[] ISig = Scope.FindSignature("SysCpuDebugHandler");
-				if (ISig != null)
+				ISignature[] arSignatures = Scope.FindSignature("SysCpuDebugHandler");
+				if (arSignatures != null)
 				{
-					if (ISig.Length == 1)
+					if (arSignatures.Length == 1)
 					{
-						CodeLoadAddressConstant(R_BP, (ulong)ISig[0].FPDataLocation.Offset, ISig[0].FPDataLocation.Area);
+						CodeLoadAddressConstant(R_BP, (ulong)arSignatures[0].FPDataLocation.Offset, arSignatures[0].FPDataLocation.Area);
 						CodeLoad(TypeClass.LWORD, R_BP, null, 0, R_BP, 0);
 					}
 				}
@@ -145,12 +145,12 @@ namespace PELTELOR.ElreVia.CodeARM64
 			this.CodeLoad(TypeClass.LWORD, R_SP, null, StackDisplacement, R_FP, -1);
 			this._mieProlog = new MultipleInstructionEntry();
 			this.AppendInstruction(_mieProlog);
-			ISignature[] ISig = Scope.FindSignature("SysCpuDebugHandler");
-			if (ISig != null)
+			ISignature[] arSignatures = Scope.FindSignature("SysCpuDebugHandler");
+			if (arSignatures != null)
 			{
-				if (ISig.Length == 1)
+				if (arSignatures.Length == 1)
 				{
-					CodeLoadAddressConstant(R_BP, (ulong)ISig[0].FPDataLocation.Offset, ISig[0].FPDataLocation.Area);
+					CodeLoadAddressConstant(R_BP, (ulong)arSignatures[0].FPDataLocation.Offset, arSignatures[0].FPDataLocation.Area);
 					CodeLoad(TypeClass.LWORD, R_BP, null, 0, R_BP, 0);
 				}
 			}
